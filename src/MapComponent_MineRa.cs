@@ -8,7 +8,7 @@ using Verse.AI;
 
 namespace MineRa
 {
-    // Per-map caches for delivery zones, and the list of the mod's zones saved by reference.
+    // Per-map caches for delivery zones, and the list of the mod's zones, saved deep.
     public class MapComponent_MineRa : MapComponent
     {
         private static readonly Color UnusableCellColor = Color.red;
@@ -452,23 +452,22 @@ namespace MineRa
 
         private void ExposeStore()
         {
-            // Saves only the mod's own zones, as references, taken from the zone manager at save
-            // time rather than from loadedZones.
+            // Saves only the mod's own zones, deep, taken from the zone manager at save time rather
+            // than from loadedZones.
             if (Scribe.mode == LoadSaveMode.Saving)
             {
                 List<Zone> zones = ZonesToSave();
-                Scribe_Collections.Look(ref zones, "zones", LookMode.Reference);
+                Scribe_Collections.Look(ref zones, "zones", LookMode.Deep);
                 return;
             }
-            Scribe_Collections.Look(ref loadedZones, "zones", LookMode.Reference);
+            Scribe_Collections.Look(ref loadedZones, "zones", LookMode.Deep);
             if (loadedZones == null)
             {
                 loadedZones = new List<Zone>();
             }
             else if (Scribe.mode == LoadSaveMode.PostLoadInit)
             {
-                // References that failed to resolve on load come back as null and are dropped
-                // after cross-references resolve.
+                // Zones that failed to load come back as null and are dropped.
                 loadedZones.RemoveAll(z => z == null);
             }
         }
