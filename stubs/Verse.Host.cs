@@ -25,8 +25,6 @@ namespace Verse
         public ModMetaData meta;
         public List<Assembly> assemblies = new List<Assembly>();
 
-        public string PackageId => meta.PackageId;
-        public string Name => meta.Name;
         public string FolderName => Path.GetFileName(RootDir.TrimEnd(Path.DirectorySeparatorChar));
     }
 

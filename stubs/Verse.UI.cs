@@ -17,7 +17,7 @@ namespace Verse
         public string tooltip;
     }
 
-    public enum GameFont { Tiny, Small, Medium }
+    public enum GameFont { Small }
 
     public static class Text
     {
