@@ -346,19 +346,19 @@ public static class DeliveryRouter
         catch (Exception e)
         {
             ZonesLog.Once("Orbital delivery", e);
-            // Only fall back to the game's pod when the thing is not already on the map.
+            // Only fall back to the game's pod when the thing still exists and is not already on the map.
             if (!FreeForVanillaPod(t)) return;
         }
         TradeUtility.SpawnDropPod(dropSpot, map, t);
     }
 
-    // False when the thing already spawned; otherwise it is taken out of its holder
+    // False when the thing is gone or already spawned; otherwise it is taken out of its holder
     // so the vanilla pod can carry it.
     private static bool FreeForVanillaPod(Thing t)
     {
         try
         {
-            if (t == null || t.Destroyed) return true;
+            if (t == null || t.Destroyed) return false;
             if (t.SpawnedOrAnyParentSpawned) return false;
             t.holdingOwner?.Remove(t);
         }

@@ -506,25 +506,22 @@ namespace MineRa
             {
                 return;
             }
-            Zone current = null;
-            try
+            foreach (Zone zone in loaded)
             {
-                foreach (Zone zone in loaded)
+                if (zone == null)
                 {
-                    if (zone == null)
-                    {
-                        continue;
-                    }
-                    current = zone;
-                    ZoneStore.RegisterLoaded(map, zone);
-                    current = null;
+                    continue;
                 }
-            }
-            catch (Exception e)
-            {
-                ZonesLog.Once("Registering loaded zones", e);
-                // Rolls back only the zone that threw; zones registered before it stay registered.
-                ZoneStore.UndoRegister(map, current);
+                try
+                {
+                    ZoneStore.RegisterLoaded(map, zone);
+                }
+                catch (Exception e)
+                {
+                    ZonesLog.Once("Registering loaded zones", e);
+                    // Rolls back only the zone that threw; the other zones are still registered.
+                    ZoneStore.UndoRegister(map, zone);
+                }
             }
         }
     }
