@@ -105,7 +105,7 @@ public static class DeliveryRouter
     /// <summary>
     /// Never below 5, whatever the clamped setting.
     /// </summary>
-    public static int OverflowRadius => Math.Max(5, MineRaMod.S.OverflowRadiusClamped);
+    public static int OverflowRadius => Math.Max(MineRaSettings.MinOverflowRadius, MineRaMod.S.OverflowRadiusClamped);
 
     public static bool TryFindDropSpot(Map map, Thing thing, DeliverySource source, out IntVec3 cell)
     {

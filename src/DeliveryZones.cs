@@ -27,7 +27,7 @@ namespace MineRa
         /// cells of it.
         /// </summary>
         public bool overflowNearZone = true;
-        public int overflowRadius = 16;
+        public int overflowRadius = DefaultOverflowRadius;
 
         /// <summary>A trader caravan camps at a Zone_Delivery that has the camp option on.</summary>
         public bool campAtZones = true;
@@ -42,8 +42,8 @@ namespace MineRa
         public bool tradeShipsHintShown;
 
         /// <summary>
-        /// Must match the field initializer of overflowRadius, since Reset and the scribe default
-        /// both stand for it.
+        /// The default of overflowRadius, used by its field initializer, so Reset and the scribe
+        /// default both stand for it.
         /// </summary>
         public const int DefaultOverflowRadius = 16;
         public const int MinOverflowRadius = 5;

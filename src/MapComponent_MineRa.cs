@@ -222,7 +222,7 @@ namespace MineRa
             }
             // A stale entry is removed on read, so the next miss stores a fresh result. Example:
             // stored at 1000, it counts as expired from tick 3500 on.
-            if (Now - entry.stamp >= 2500 || entry.districtChangeTick != district.lastChangeTick)
+            if (Now - entry.stamp >= DeliveryRules.ReachMaxAgeTicks || entry.districtChangeTick != district.lastChangeTick)
             {
                 reachCache.Remove(key);
                 return false;
@@ -261,7 +261,7 @@ namespace MineRa
             UnusableEntry entry;
             // The selected zone's entry is refreshed here only once it is 2500 ticks old;
             // TickRules refreshes it more often.
-            if (!unusableCache.TryGetValue(zone, out entry) || Now - entry.stamp >= 2500)
+            if (!unusableCache.TryGetValue(zone, out entry) || Now - entry.stamp >= DeliveryRules.ReachMaxAgeTicks)
             {
                 entry = RefreshUnusable(zone);
             }
@@ -292,7 +292,7 @@ namespace MineRa
             int now = Now;
             // Sweeps expired reach entries once every 2500 ticks, so entries for districts never
             // read again don't pile up.
-            if (now % 2500 == 0)
+            if (now % DeliveryRules.ReachMaxAgeTicks == 0)
             {
                 DropExpiredReach(now);
             }
@@ -305,7 +305,7 @@ namespace MineRa
             // The selected zone's unusable cells are refreshed at most every 250 ticks.
             UnusableEntry entry;
             if (zone != lastSelectedZone || !unusableCache.TryGetValue(zone, out entry)
-                || now - entry.stamp >= 250)
+                || now - entry.stamp >= DeliveryRules.SelectedRecheckTicks)
             {
                 RefreshUnusable(zone);
             }
@@ -436,7 +436,7 @@ namespace MineRa
             expiredReach.Clear();
             foreach (KeyValuePair<ReachKey, ReachEntry> pair in reachCache)
             {
-                if (now - pair.Value.stamp >= 2500)
+                if (now - pair.Value.stamp >= DeliveryRules.ReachMaxAgeTicks)
                 {
                     expiredReach.Add(pair.Key);
                 }
