@@ -134,16 +134,13 @@ namespace MineRa
             var options = new List<FloatMenuOption>();
             foreach (StoragePriority p in Priorities())
             {
-                // A per-iteration copy pinned for the delegate, so each option sets its own
-                // priority rather than one shared loop value.
-                StoragePriority captured = p;
                 options.Add(new FloatMenuOption(
-                    StoragePriorityHelper.Label(captured).CapitalizeFirst(),
+                    StoragePriorityHelper.Label(p).CapitalizeFirst(),
                     delegate
                     {
                         if (zone != null)
                         {
-                            zone.priority = captured;
+                            zone.priority = p;
                         }
                     }));
             }
@@ -152,9 +149,8 @@ namespace MineRa
 
         public static IEnumerable<StoragePriority> Priorities()
         {
-            foreach (object value in Enum.GetValues(typeof(StoragePriority)))
+            foreach (StoragePriority p in Enum.GetValues(typeof(StoragePriority)))
             {
-                StoragePriority p = (StoragePriority)value;
                 // Unstored is left out of the menu, so a delivery zone can't be given the priority
                 // that means "not storage".
                 if (p == StoragePriority.Unstored)
