@@ -92,12 +92,12 @@ namespace MineRa
             HashSet<IntVec3> seen = new HashSet<IntVec3>();
             // Only edge cells add their radial ring; inner cells lie within the ring of some edge
             // cell anyway.
-            int inside = GenRadial.NumCellsInRadius(Radius);
+            int inRadius = GenRadial.NumCellsInRadius(Radius);
             foreach (IntVec3 c in zone.Cells)
             {
                 Consider(map, c, seen, groups);
                 if (!IsEdge(map, zone, c)) continue;
-                for (int j = 0; j < inside; j++)
+                for (int j = 0; j < inRadius; j++)
                     Consider(map, c + GenRadial.RadialPattern[j], seen, groups);
             }
             foreach (List<IntVec3> group in groups)

@@ -237,7 +237,7 @@ public static class DeliveryRouter
     private static CellOccupancy Occupancy(Map map, IntVec3 c, Thing thing)
     {
         var list = c.GetThingList(map);
-        var anySpecial = false;
+        var anyItem = false;
         for (var i = 0; i < list.Count; i++)
         {
             var t = list[i];
@@ -248,9 +248,9 @@ public static class DeliveryRouter
             if (!ReferenceEquals(t, thing) && t.def == thing.def
                                            && t.stackCount < t.def.stackLimit && t.CanStackWith(thing))
                 return CellOccupancy.Mergeable;
-            anySpecial = true;
+            anyItem = true;
         }
-        return anySpecial ? CellOccupancy.Taken : CellOccupancy.Empty;
+        return anyItem ? CellOccupancy.Taken : CellOccupancy.Empty;
     }
 
     internal static bool HasDeliveryZone(Map map)
