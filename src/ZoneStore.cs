@@ -77,7 +77,6 @@ namespace MineRa
             // Drop cells that are off the map or already held by another zone. Otherwise two zones
             // would claim one grid cell.
             zone.cells ??= new List<IntVec3>();
-            // Drop cells off the map or already held by another zone.
             zone.cells.RemoveAll(c => !c.InBounds(map) || (zones.ZoneAt(c) != null && zones.ZoneAt(c) != zone));
             // A zone left with no cells is not registered at all, so it does not persist as an
             // empty entry.
